@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -19,10 +20,10 @@ namespace HBLauncher
 {
     public class MainForm : Form
     {
-        private const string BASE_URL    = "https://update.gameserver.example/";
-        private const string INSTALL_DIR = @"C:\Helbreath Zendevel";
-        private const string GAME_EXE    = @"C:\Helbreath Zendevel\HB Zendevel.exe";
-        private const string CONFIG_FILE = @"C:\Helbreath Zendevel\launcher-config.json";
+        private static readonly string BASE_URL    = ConfigurationManager.AppSettings["BaseUrl"];
+        private static readonly string INSTALL_DIR = ConfigurationManager.AppSettings["InstallDir"];
+        private static readonly string GAME_EXE    = Path.Combine(INSTALL_DIR, "HB Zendevel.exe");
+        private static readonly string CONFIG_FILE = Path.Combine(INSTALL_DIR, "launcher-config.json");
 
         private static readonly Color BgColor      = Color.Black;
         private static readonly Color AccentRed    = Color.FromArgb(210, 45,  45);
@@ -969,14 +970,14 @@ namespace HBLauncher
 
             foreach (var localFile in Directory.GetFiles(INSTALL_DIR, "*", SearchOption.AllDirectories))
             {
-                string relPath = localFile.Substring(INSTALL_DIR.Length).TrimStart('\\');
+                string relPath = localFile.Substring(INSTALL_DIR.Length).TrimStart(Path.DirectorySeparatorChar);
                 if (manifestPaths.Contains(relPath)) continue;
                 if (_neverDeleteFiles.Contains(Path.GetFileName(localFile))) continue;
 
                 // Determinar el top-level directory del archivo (la carpeta a partir del
                 // raíz de instalación). Para archivos en el root, topDir es "".
-                string topDir = relPath.Contains("\\")
-                    ? relPath.Substring(0, relPath.IndexOf('\\'))
+                string topDir = relPath.Contains(Path.DirectorySeparatorChar)
+                    ? relPath.Substring(0, relPath.IndexOf(Path.DirectorySeparatorChar))
                     : "";
 
                 if (!string.IsNullOrEmpty(topDir) && _neverDeleteDirs.Contains(topDir)) continue;
@@ -1015,7 +1016,7 @@ namespace HBLauncher
                 foreach (var entry in archive.Entries)
                 {
                     if (string.IsNullOrEmpty(entry.Name)) continue;
-                    string dest      = Path.Combine(INSTALL_DIR, entry.FullName.Replace('/', '\\'));
+                    string dest      = Path.Combine(INSTALL_DIR, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
                     string parentDir = Path.GetDirectoryName(dest);
                     if (!string.IsNullOrEmpty(parentDir)) Directory.CreateDirectory(parentDir);
                     entry.ExtractToFile(dest, overwrite: true);

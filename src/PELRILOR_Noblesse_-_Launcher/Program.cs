@@ -33,7 +33,7 @@ namespace HBLauncher {
                         p.WaitForExit(15000);
                     } catch (ArgumentException) { }
                 }
-                var self = Process.GetCurrentProcess().MainModule.FileName;
+                var self = Application.ExecutablePath;
                 for (int i = 0; i < 10; i++) {
                     try {
                         if (File.Exists(targetPath)) File.Delete(targetPath);

@@ -1,0 +1,2 @@
+// placeholder de shader del wrapper OpenGL
+void main() {}
