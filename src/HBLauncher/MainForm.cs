@@ -92,8 +92,9 @@ namespace HBLauncher
             if (File.Exists(bgPath))
             {
                 using (var fs = File.OpenRead(bgPath))
+                using (var img = Image.FromStream(fs))
                 {
-                    this.BackgroundImage       = Image.FromStream(fs);
+                    this.BackgroundImage       = new Bitmap(img);
                     this.BackgroundImageLayout = ImageLayout.Stretch;
                 }
             }
@@ -783,7 +784,9 @@ namespace HBLauncher
 
                     using (var response = await _http.GetAsync(info.url))
                     using (var fs       = new FileStream(tmp, FileMode.Create))
-                        await response.Content.CopyToAsync(fs);
+                        await response.EnsureSuccessStatusCode().Content.CopyToAsync(fs);
+                    if (!string.Equals(info.hash, GetMD5(tmp), StringComparison.OrdinalIgnoreCase))
+                        return; // descarga incompleta o distinta de launcher.json: no se ejecuta
 
                     int currentPid = Process.GetCurrentProcess().Id;
                     Process.Start(new ProcessStartInfo(tmp, $"--apply-update {currentPid} \"{selfPath}\"")
@@ -844,6 +847,7 @@ namespace HBLauncher
             long totalBytes = toDownload.Sum(f => f.size);
             long[] downloadedBytesBox = new long[1]; // lockeable slot
             int completedFiles = 0;
+            int failedFiles = 0;
 
             var swGlobal = System.Diagnostics.Stopwatch.StartNew();
             long lastBytes = 0;
@@ -893,6 +897,7 @@ namespace HBLauncher
                             catch (Exception ex)
                             {
                                 LogError($"Download failed: {file.path}", ex);
+                                Interlocked.Increment(ref failedFiles);
                                 // un fallo en un archivo no aborta los demás — el
                                 // launcher sigue bajando el resto y el próximo boot
                                 // re-chequea por hash.
@@ -905,6 +910,8 @@ namespace HBLauncher
                         }).ToList();
 
                         await Task.WhenAll(tasks);
+                        if (failedFiles > 0)
+                            throw new IOException($"No se pudieron descargar {failedFiles} de {toDownload.Count} archivos.");
                     }
                 }
                 finally
@@ -931,7 +938,7 @@ namespace HBLauncher
                 try
                 {
                     using (var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
-                    using (var src = await response.Content.ReadAsStreamAsync())
+                    using (var src = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                     using (var dst = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
                     {
                         byte[] buffer = new byte[81920];

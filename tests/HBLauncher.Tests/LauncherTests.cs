@@ -104,6 +104,16 @@ namespace HBLauncher.Tests
             Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTimeUtc(Path.Combine(InstallDir, "LEEME.txt")));
             Assert.All(orphans, f => Assert.False(File.Exists(Path.Combine(InstallDir, f)), f));
             Assert.All(kept, f => Assert.True(File.Exists(Path.Combine(InstallDir, f)), f));
+
+            // El servidor responde 404: el archivo local queda intacto y el fallo se informa; sin el juego, JUGAR sigue apagado.
+            string broken = Path.Combine(Root, "roto");
+            WriteFile(Path.Combine(broken, "manifest.json"),
+                "{\"files\":[{\"path\":\"cambiado.txt\",\"hash\":\"0\",\"size\":1},{\"path\":\"HB Zendevel.exe\",\"hash\":\"0\",\"size\":1}]}");
+            using (new UpdateServer(broken, plain: true))
+                form = RunLauncher();
+            Assert.Equal("Error: No se pudieron descargar 2 de 2 archivos.", Status(form));
+            Assert.Equal("version 2", File.ReadAllText(Path.Combine(InstallDir, "cambiado.txt")));
+            Assert.False(Get<RoundButton>(form, "_btnPlay").Enabled);
         }
 
         [Fact]
@@ -167,7 +177,7 @@ namespace HBLauncher.Tests
                 var form = RunLauncher();
                 Assert.Equal(Ready, Status(form));
                 Get<RoundButton>(form, "_btnPlay").PerformClick();
-                WaitFor(() => File.Exists(log));
+                WaitFor(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n"));
                 Assert.Equal(InstallDir, File.ReadAllLines(log).Single());
                 Assert.True(File.Exists(Path.Combine(InstallDir, "Shaders", "xbr-lv2.glsl")));
                 var lines = File.ReadAllLines(ini);
@@ -195,25 +205,40 @@ namespace HBLauncher.Tests
             File.WriteAllText(exe + ".config", File.ReadAllText(Path.Combine(BinDir, "HB Zendevel - Launcher.exe.config"))
                 .Replace("https://update.gameserver.example/", ConfigurationManager.AppSettings["BaseUrl"])
                 .Replace(@"C:\Helbreath Zendevel", dir));
-            byte[] served = File.ReadAllBytes(exe).Concat(new byte[] { 0 }).ToArray();
+            byte[] original = File.ReadAllBytes(exe);
+            byte[] served = original.Concat(new byte[] { 0 }).ToArray();
             File.WriteAllBytes(Path.Combine(SiteDir, "HB Zendevel - Launcher.exe"), served);
 
+            // launcher.json con otro hash que la descarga: no se ejecuta y el launcher sigue con el parche.
+            string broken = Path.Combine(Root, "roto");
+            WriteFile(Path.Combine(broken, "launcher.json"), "{\"hash\":\"0\",\"url\":\"" +
+                ConfigurationManager.AppSettings["BaseUrl"] + "HB%20Zendevel%20-%20Launcher.exe\"}");
+            File.WriteAllBytes(Path.Combine(broken, "HB Zendevel - Launcher.exe"), served);
+            using (new UpdateServer(broken, plain: true))
+                RunPlayerLauncher(exe, first => File.Exists(Path.Combine(dir, "launcher-error.log")));
+            Assert.True(Replaced(exe, original));
+
             using (new UpdateServer(SiteDir))
-            {
-                var first = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = dir });
-                try
-                {
-                    WaitFor(() => Replaced(exe, served) && LauncherPids(exe, false).Any(pid => pid != first.Id));
-                }
-                finally
-                {
-                    foreach (int pid in LauncherPids(dir, true))
-                        try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
-                }
-            }
+                RunPlayerLauncher(exe, first => Replaced(exe, served) && LauncherPids(exe, false).Any(pid => pid != first.Id));
         }
 
         // --- Ayudantes --------------------------------------------------
+
+        // Inicia el launcher copiado como proceso aparte hasta que se cumpla done; después lo cierra.
+        private static void RunPlayerLauncher(string exe, Func<Process, bool> done)
+        {
+            string dir = Path.GetDirectoryName(exe);
+            var first = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = dir });
+            try
+            {
+                WaitFor(() => done(first));
+            }
+            finally
+            {
+                foreach (int pid in LauncherPids(dir, true))
+                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+            }
+        }
 
         private static bool Replaced(string exe, byte[] served)
         {
@@ -291,10 +316,12 @@ namespace HBLauncher.Tests
         {
             private readonly Process _process;
 
-            public UpdateServer(string site)
+            // plain: un servidor de archivos sin más (404 para lo que falte), sin manifest ni launcher.json calculados.
+            public UpdateServer(string site, bool plain = false)
             {
-                _process = Process.Start(new ProcessStartInfo("python3",
-                    $"\"{Path.Combine(StubsDir, "update-server", "server.py")}\" {Port} \"{site}\"")
+                _process = Process.Start(new ProcessStartInfo("python3", plain
+                    ? $"-m http.server {Port} --bind 127.0.0.1 --directory \"{site}\""
+                    : $"\"{Path.Combine(StubsDir, "update-server", "server.py")}\" {Port} \"{site}\"")
                 {
                     UseShellExecute = false, RedirectStandardError = true
                 });
