@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace HBLauncher {
     class LauncherConfig {
         public string renderer { get; set; }
