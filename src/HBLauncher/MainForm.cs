@@ -847,7 +847,7 @@ namespace HBLauncher
             int completedFiles = 0;
             int failedFiles = 0;
 
-            var swGlobal = System.Diagnostics.Stopwatch.StartNew();
+            var swGlobal = Stopwatch.StartNew();
             long lastBytes = 0;
             double lastSeconds = 0;
 

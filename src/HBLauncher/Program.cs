@@ -37,7 +37,7 @@ namespace HBLauncher {
                         File.Move(self, targetPath);
                         break;
                     } catch (IOException) {
-                        System.Threading.Thread.Sleep(500);
+                        Thread.Sleep(500);
                     }
                 }
                 Process.Start(targetPath);
