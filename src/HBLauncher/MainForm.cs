@@ -425,14 +425,14 @@ namespace HBLauncher
                     Size      = new Size(560, 16)
                 };
 
-                var lblSep = new Panel
+                var sep = new Panel
                 {
                     Location  = new Point(10, y + 44),
                     Size      = new Size(580, 1),
                     BackColor = Color.FromArgb(50, 50, 65)
                 };
 
-                p.Controls.AddRange(new Control[] { rd, lblDesc, lblSep });
+                p.Controls.AddRange(new Control[] { rd, lblDesc, sep });
 
                 if (key == "dx11")    _rdDX11   = rd;
                 if (key == "dx9")     _rdDX9    = rd;
@@ -714,7 +714,7 @@ namespace HBLauncher
             {
                 string text = await _http.GetStringAsync(BASE_URL + "changelog.json");
                 var list    = new JavaScriptSerializer().Deserialize<List<ChangelogEntry>>(text);
-                if (list == null || list.Count == 0) { SetChangelog(null); return; }
+                if (list == null || list.Count == 0) { ShowChangelogError(); return; }
 
                 if (this.InvokeRequired)
                     this.Invoke(new Action<List<ChangelogEntry>>(RenderChangelog), list);
@@ -723,7 +723,7 @@ namespace HBLauncher
             }
             catch
             {
-                SetChangelog(null);
+                ShowChangelogError();
             }
         }
 
@@ -758,9 +758,9 @@ namespace HBLauncher
                     _rtfChangelog.AppendLine(line, color, bold);
         }
 
-        private void SetChangelog(object _)
+        private void ShowChangelogError()
         {
-            if (this.InvokeRequired) { this.Invoke(new Action<object>(SetChangelog), new object[1]); return; }
+            if (this.InvokeRequired) { this.Invoke(new Action(ShowChangelogError)); return; }
             _rtfChangelog.Clear();
             _rtfChangelog.AppendLine("No se pudo cargar el historial de cambios.", DimGray, false);
         }
@@ -1006,15 +1006,15 @@ namespace HBLauncher
 
         private void ApplyRenderer()
         {
-            string dllFile, zipPath;
+            string zipName;
             switch (_config.renderer)
             {
-                case "dx9":     dllFile = "ddraw_dx9.zip";     break;
-                case "opengl":  dllFile = "ddraw_opengl.zip";  break;
-                case "default": dllFile = "ddraw.zip";         break;
-                default:        dllFile = "ddraw_dx11.zip";    break;
+                case "dx9":     zipName = "ddraw_dx9.zip";     break;
+                case "opengl":  zipName = "ddraw_opengl.zip";  break;
+                case "default": zipName = "ddraw.zip";         break;
+                default:        zipName = "ddraw_dx11.zip";    break;
             }
-            zipPath = Path.Combine(INSTALL_DIR, dllFile);
+            string zipPath = Path.Combine(INSTALL_DIR, zipName);
             if (!File.Exists(zipPath)) return;
 
             using (var archive = ZipFile.OpenRead(zipPath))
